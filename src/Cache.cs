@@ -91,7 +91,7 @@ namespace Hmi_Bridge
         }
 
         /// <summary>
-        /// Crea una variabile e la registra nella cache e negli alias.
+        /// Crea una variabile e la registra nella cache; gli alias li mappano i metodi Add*.
         /// </summary>
         private static Generic CreateVariable(string Name, Origin_ Origin)
         {
@@ -112,10 +112,9 @@ namespace Hmi_Bridge
                 objVar.NodeId = ConvertToOpcUaNodeId(Name);
             }
 
-            // Must be stored before alias mapping so the alias entry refers to an entry already in
-            // Variables.
+            // Stored before alias mapping, which the Add* methods do once the type is set, so the
+            // alias entry refers to an entry already in Variables.
             Variables[objVar.Name] = objVar;
-            Hmi_Bridge.Alias.TryMapAlias(objVar);
 
             return objVar;
 
@@ -230,9 +229,8 @@ namespace Hmi_Bridge
             if (string.IsNullOrEmpty(nodeId))
                 return string.Empty;
 
-            // Strips only quotes at the start and end of each part, so "\"Tag\"[0]" stays
-            // "Tag\"[0]", and the round trip is exact only for names without an index.
-            var parts = nodeId.Split('.').Select(p => p.Trim('"')).ToArray();
+            // Removes every quote of each part, so "\"Tag\"[0]" gives "Tag[0]".
+            var parts = nodeId.Split('.').Select(p => p.Replace("\"", "")).ToArray();
             if (parts.Length < 2)
                 throw new ArgumentException("Il NodeId deve contenere almeno due parti separate da punto (es. '\"DB\".\"NomeVariabile\"')");
 
@@ -357,6 +355,7 @@ namespace Hmi_Bridge
 
             // Already stored by CreateVariable; this repeats the same assignment.
             Variables[variable.Name] = variable;
+            Hmi_Bridge.Alias.TryMapAlias(variable);
             return variable;
         }
 
@@ -375,6 +374,7 @@ namespace Hmi_Bridge
             if (onChanged != null) variable.OnChanged += onChanged;
 
             Variables[variable.Name] = variable;
+            Hmi_Bridge.Alias.TryMapAlias(variable);
             return variable;
         }
 
@@ -395,6 +395,7 @@ namespace Hmi_Bridge
             if (onChanged != null) variable.OnChanged += onChanged;
 
             Variables[variable.Name] = variable;
+            Hmi_Bridge.Alias.TryMapAlias(variable);
             return variable;
         }
 
@@ -572,8 +573,7 @@ namespace Hmi_Bridge
         }
 
         /// <summary>
-        /// ValueNull is returned only when the name is missing; a found entry reads with default(T)
-        /// as its fallback.
+        /// ValueNull is returned when the name is missing or its value cannot be read as T.
         /// </summary>
         public static T GetValue<T>(string Name, T ValueNull)
         {
@@ -583,7 +583,7 @@ namespace Hmi_Bridge
             }
 
 
-            return Variables[Name].ReadValue<T>(default(T));
+            return Variables[Name].ReadValue<T>(ValueNull);
 
         }
 

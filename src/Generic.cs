@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.ComponentModel;
+using Newtonsoft.Json;
 
 namespace Hmi_Bridge
 {
@@ -9,6 +10,7 @@ namespace Hmi_Bridge
     /// need matching changes there.
     /// </summary>
     [TypeConverter(typeof(GenericTypeConverter))]
+    [JsonObject]
     public class Generic
     {
         public enum Alarm_ : int { No, AlarmOn, AlarmOff };
@@ -104,6 +106,7 @@ namespace Hmi_Bridge
         /// </summary>
         public static event OnStorageHandler OnStorage;
 
+        [JsonIgnore]
         public Action<object> Assignment;
 
         // Constructor necessario per la deserializzazione
@@ -152,6 +155,7 @@ namespace Hmi_Bridge
             if (Cache.SuppressNotifications) return;
 
             OnChanged?.Invoke(this);
+            Assignment?.Invoke(ValueRaw);
             Cache.TriggerVariableChanged(this);
 
             // Runs after the listeners, so a handler that rewrites the value is evaluated with its
@@ -254,12 +258,9 @@ namespace Hmi_Bridge
         }
 
         #region Read/Write
-        /// <summary>
-        /// A null value returns the literal text "null", not the ValueNull argument.
-        /// </summary>
         public string ReadValue(string ValueNull = "")
         {
-            if (this.ValueRaw == null) return "null";
+            if (this.ValueRaw == null) return ValueNull;
             return this.ValueRaw.ToString();
         }
         public double ReadValue(double ValueNull = 0)
@@ -414,9 +415,7 @@ namespace Hmi_Bridge
 
             if (VarType == VarType_.Bool)
             {
-                // Assumes a Bool variable holds a boxed bool; any other type throws
-                // InvalidCastException.
-                return (bool)ValueRaw ? "ON" : "OFF";
+                return ReadValue<bool>() ? "ON" : "OFF";
             }
 
             if (VarType == VarType_.Int16 ||
@@ -430,9 +429,7 @@ namespace Hmi_Bridge
 
             if (VarType == VarType_.Float)
             {
-                // F1 applies only if ValueRaw is formattable; a string value is printed unchanged,
-                // e.g. "3.14159".
-                return !String.IsNullOrEmpty(UM) ? $"{ValueRaw:F1} {UM}" : $"{ValueRaw:F1}";
+                return !String.IsNullOrEmpty(UM) ? $"{ReadValue<double>():F1} {UM}" : $"{ReadValue<double>():F1}";
             }
 
             if (VarType == VarType_.String)

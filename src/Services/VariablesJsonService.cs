@@ -1,6 +1,4 @@
-using Converter;
 using Hmi_Bridge.Models;
-using HMI_Bridge.Connections.OpcUa;
 using System;
 using System.Collections.Generic;
 using System.IO;

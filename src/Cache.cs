@@ -573,7 +573,7 @@ namespace Hmi_Bridge
         }
 
         /// <summary>
-        /// ValueNull is returned when the name is missing or its value cannot be read as T.
+        /// ValueNull is returned when the name is missing, has no value or cannot be read as T.
         /// </summary>
         public static T GetValue<T>(string Name, T ValueNull)
         {

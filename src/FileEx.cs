@@ -50,10 +50,10 @@ namespace Hmi_Bridge
                 TheFile.FileName = Path.GetFileNameWithoutExtension(fullFileName);
                 // Removes every dot, not only the leading one.
                 TheFile.Extension = Path.GetExtension(fullFileName).Replace(".", "");
-                TheFile.FileNameExt = TheFile.FileName + "." + TheFile.Extension;
+                TheFile.FileNameExt = TheFile.FileName + (TheFile.Extension == "" ? "" : "." + TheFile.Extension);
                 // Joined with a backslash regardless of platform.
                 TheFile.PathFileName = TheFile.Path + '\\' + TheFile.FileName;
-                TheFile.PathFileNameExt = TheFile.Path + '\\' + TheFile.FileName + "." + TheFile.Extension;
+                TheFile.PathFileNameExt = TheFile.Path + '\\' + TheFile.FileNameExt;
 
                 return TheFile;
             }

@@ -206,8 +206,8 @@ namespace Hmi_Bridge
                             TryGetNumericValue(_lastStoredValue, out lastVal))
                         {
                             // Absolute difference, e.g. 10.00 to 10.05 with threshold 0.1 is not
-                            // stored, 10.00 to 10.10 is.
-                            if (Math.Abs(currentVal - lastVal) >= StorageMinThreshold)
+                            // stored, 10.00 to 10.10 is; 1e-9 absorbs the floating-point error.
+                            if (Math.Abs(currentVal - lastVal) + 1e-9 >= StorageMinThreshold)
                             {
                                 shouldStore = true;
                             }
@@ -273,7 +273,7 @@ namespace Hmi_Bridge
         public void PreWriteValue(object Value, bool ExeNowPreWrite = true)
         {
             // BAIL OUT EARLY if value hasn't effectively changed
-            if (this.ValueRaw != null && Value.ToString() == this.ValueRaw.ToString()) return;
+            if (this.ValueRaw != null && Value?.ToString() == this.ValueRaw.ToString()) return;
 
             // For OPC UA variables the value is only staged in PreWrite; ValueRaw changes when the
             // controller write comes back.
@@ -297,7 +297,7 @@ namespace Hmi_Bridge
         public void WriteValue(object Value)
         {
             // BAIL OUT EARLY if value is identical
-            if (Value == this.ValueRaw) return;
+            if (Equals(Value, this.ValueRaw)) return;
 
             // A Database origin matches neither branch, so WriteValue leaves such variables
             // unchanged.

@@ -13,12 +13,19 @@ namespace Hmi_Bridge
         // Consente la conversione dal testo (es. nelle caselle di input del Designer)
         public override bool CanConvertFrom(ITypeDescriptorContext context, Type sourceType)
         {
-            // Only the capability is declared; ConvertFrom is not overridden, so the base
-            // conversion handles strings.
             if (sourceType == typeof(string)) {
                 return true;
             }
             return base.CanConvertFrom(context, sourceType);
+        }
+
+        // Il testo inserito diventa il valore di una nuova variabile di tipo String
+        public override object ConvertFrom(ITypeDescriptorContext context, CultureInfo culture, object value)
+        {
+            if (value is string text) {
+                return new Generic { VarType = Generic.VarType_.String, ValueRaw = text };
+            }
+            return base.ConvertFrom(context, culture, value);
         }
 
         // Consente la conversione dell'oggetto verso diversi tipi (es. int, double, String)

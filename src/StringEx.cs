@@ -99,7 +99,7 @@ namespace Hmi_Bridge
             List<string> TextList = GetLinesFromText(TextToInsert).OfType<string>().ToList();
 
             // Add empty lines if needed
-            for (int i = SourceList.Count; i <= Line; i++)
+            for (int i = SourceList.Count; i < Line; i++)
                 SourceList.Add("");
 
             SourceList.InsertRange(Line, TextList);
@@ -182,7 +182,7 @@ namespace Hmi_Bridge
 
             int wLen = 0;
 
-            for (int i = posStart - 1; i >= 0; i--)
+            for (int i = posStart - 1; i >= 0 && i < Source.Length; i--)
             {
                 if (Source[i] == ' ') break;
                 wLen++;

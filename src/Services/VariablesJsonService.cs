@@ -76,8 +76,8 @@ namespace Hmi_Bridge.Services
             catch (Exception ex)
             {
                 Console.WriteLine($"[VariablesJsonService] ❌ Errore durante caricamento variables.json: {ex.Message}");
-                _loadedData = CreateEmptyStructure();
-                return _loadedData;
+                // The held data stays as it was; null tells the caller that nothing was loaded.
+                return null;
             }
         }
 

@@ -133,10 +133,13 @@ namespace Hmi_Bridge.Tests
             Assert.Equal("12", converter.ConvertTo(flag, typeof(string)));
             flag.WriteValue("abc");
             Assert.Equal(7, flag.ReadValue<int>(7));
+            Assert.Equal("on", converter.ConvertTo(converter.ConvertFrom("on"), typeof(string)));
+            flag.PreWriteValue(null);
+            Assert.Null(flag.ValueRaw);
         }
 
         [Theory]
-        [InlineData("Changed", 2, 1.0, 2.0)]
+        [InlineData("Changed", 2, 1.0, 2.0, 2.0)]
         [InlineData("Changed+Time", 1, 1.0, 2.0)]
         [InlineData("Changed+MinThreshold", 2, 10.0, 10.05, 10.2)]
         [InlineData("false", 0, 1.0, 2.0)]

@@ -1,7 +1,10 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Hmi_Bridge.Tests
@@ -81,6 +84,9 @@ namespace Hmi_Bridge.Tests
             Assert.Equal("01h:02m:05s", DateTimeHelper.FormatSecondsToHHMMSS(3725));
             Assert.Equal("02m:05s", DateTimeHelper.FormatSecondsToHHMMSS(125));
             Assert.NotEqual(IdGenerator.GenerateID(), IdGenerator.GenerateID());
+            var ids = new ConcurrentBag<string>();
+            Parallel.For(0, 20000, i => ids.Add(IdGenerator.GenerateID()));
+            Assert.Equal(ids.Count, ids.Distinct().Count());
         }
 
         [Fact]

@@ -83,6 +83,11 @@ namespace Hmi_Bridge.Tests
             Assert.Equal("100", service.GetInheritedConfigForDisplay("UDT_S2", "Speed")["max"]);
             Assert.True(service.HasInheritedConfig("UDT_S2", "Speed"));
             Assert.False(service.HasInheritedConfig("UDT_S2", "Torque"));
+
+            File.WriteAllText(partial, "{");
+            File.SetLastWriteTime(partial, DateTime.Now.AddMinutes(1));
+            Assert.Null(await service.LoadVariablesAsync(partial));
+            Assert.Equal("UDT_S2", service.GetPlcDataTypes().Single().Name);
         }
     }
 }

@@ -388,8 +388,7 @@ namespace Hmi_Bridge.Services
                 }
 
                 // Assicura l'ultima progressione
-                int finalTotal = processedCount > 0 ? processedCount : 0;
-                LogProgress(finalTotal, finalTotal);
+                LogProgress(processedCount, processedCount);
 
                 Console.WriteLine($"[VariablesJsonService] ✅ Processing completato: {addedCount} aggiunte, {existingCount} esistenti");
                 Console.WriteLine($"[VariablesJsonService] 📊 Cache aggiornata: {addedCount} variabili aggiunte, {existingCount} già esistenti");
@@ -640,28 +639,28 @@ namespace Hmi_Bridge.Services
                     break;
 
                 case "INT":
-                    var (intMin, intMax) = GetMinMaxValues(config, -32768, 32767);
+                    var (intMin, intMax) = GetMinMaxValues(config, short.MinValue, short.MaxValue);
                     Cache.AddNumeric(path, Generic.VarType_.Int16, origin, intMin, intMax, "");
                     break;
 
                 case "UINT":
                 case "WORD":
-                    var (uintMin, uintMax) = GetMinMaxValues(config, 0, 65535);
+                    var (uintMin, uintMax) = GetMinMaxValues(config, 0, ushort.MaxValue);
                     Cache.AddNumeric(path, Generic.VarType_.UInt16, origin, uintMin, uintMax, "");
                     break;
 
                 case "DINT":
-                    var (dintMin, dintMax) = GetMinMaxValues(config, -2147483648, 2147483647);
+                    var (dintMin, dintMax) = GetMinMaxValues(config, int.MinValue, int.MaxValue);
                     Cache.AddNumeric(path, Generic.VarType_.Int32, origin, dintMin, dintMax, "");
                     break;
 
                 case "UDINT":
-                    var (udintMin, udintMax) = GetMinMaxValues(config, 0, 4294967295);
+                    var (udintMin, udintMax) = GetMinMaxValues(config, 0, uint.MaxValue);
                     Cache.AddNumeric(path, Generic.VarType_.UInt32, origin, udintMin, udintMax, "");
                     break;
 
                 case "BYTE":
-                    var (byteMin, byteMax) = GetMinMaxValues(config, 0, 255);
+                    var (byteMin, byteMax) = GetMinMaxValues(config, 0, byte.MaxValue);
                     Cache.AddNumeric(path, Generic.VarType_.UInt16, origin, byteMin, byteMax, "");
                     break;
 
@@ -713,9 +712,9 @@ namespace Hmi_Bridge.Services
                     else if (config["alarm"] == "AlarmOff") variable.Alarm = Generic.Alarm_.AlarmOff;
                     else variable.Alarm = Generic.Alarm_.No;
                 }
-                if (config.ContainsKey("decimals") && int.TryParse(config["decimals"], out int dec)) variable.Decimal = (int)dec;
+                if (config.ContainsKey("decimals") && int.TryParse(config["decimals"], out int dec)) variable.Decimal = dec;
                 if (config.ContainsKey("unit") && config["unit"] != null) variable.UM = config["unit"];
-                if (config.ContainsKey("maxLength") && int.TryParse(config["maxLength"], out int ml)) variable.MaxLength = (int)ml;
+                if (config.ContainsKey("maxLength") && int.TryParse(config["maxLength"], out int ml)) variable.MaxLength = ml;
                 if (config.ContainsKey("placeholder") && config["placeholder"] != null) variable.PlaceHolder = config["placeholder"];
                 if (config.ContainsKey("password")) variable.Mask = config["password"].ToLower() == "true";
 
@@ -725,8 +724,8 @@ namespace Hmi_Bridge.Services
                 variable.StorageTimeSec = 1;
 
                 if (config.ContainsKey("storageMode")) variable.StorageMode = config["storageMode"];
-                if (config.ContainsKey("storageDays") && int.TryParse(config["storageDays"], out int days)) variable.StorageDays = (int)days;
-                if (config.ContainsKey("storageTimeDelay") && int.TryParse(config["storageTimeDelay"], out int tdelay)) variable.StorageTimeDelay = (int)tdelay;
+                if (config.ContainsKey("storageDays") && int.TryParse(config["storageDays"], out int days)) variable.StorageDays = days;
+                if (config.ContainsKey("storageTimeDelay") && int.TryParse(config["storageTimeDelay"], out int tdelay)) variable.StorageTimeDelay = tdelay;
                 if (config.ContainsKey("storageMinThreshold") && double.TryParse(config["storageMinThreshold"], out double ts)) variable.StorageMinThreshold = ts;
 
                 if (config.ContainsKey("chart")) variable.ChartEnabled = config["chart"].ToLower() == "true";

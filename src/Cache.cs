@@ -51,7 +51,7 @@ namespace Hmi_Bridge
         /// </summary>
         public static event Action<string, object> OnPreWrite;
 
-        // ═══ TRIGGER INTERNI (chiamati da Generic.TriggetCacheEvent e PreWriteValue) ═══
+        // ═══ TRIGGER INTERNI (chiamati da Generic.CallOnChanged e PreWriteValue) ═══
 
         internal static void TriggerVariableChanged(Generic variable)
         {
@@ -161,13 +161,11 @@ namespace Hmi_Bridge
                 .Select(v => v.Name)
                 .ToList();
 
-            int removed = 0;
             foreach (var id in idsToRemove)
             {
                 // Removes only from Variables; aliases pointing to the removed entries remain in
                 // Cache.Alias.
-                if (Variables.Remove(id))
-                    removed++;
+                Variables.Remove(id);
             }
         }
 
@@ -268,10 +266,10 @@ namespace Hmi_Bridge
         {
             // A missing alias is logged and returns default(T), the same result as an alias whose
             // value reads as default.
-            if (Alias.TryGetValue(alias, out var var))
+            if (Alias.TryGetValue(alias, out var variable))
             {
                 // Lettura del valore tramite ReadValue<T>() con valore predefinito
-                return var.ReadValue<T>(default(T));
+                return variable.ReadValue<T>(default(T));
             }
             else
             {
@@ -286,9 +284,9 @@ namespace Hmi_Bridge
         /// </summary>
         public static Generic GetAlias(string alias)
         {
-            if (Alias.TryGetValue(alias, out var var))
+            if (Alias.TryGetValue(alias, out var variable))
             {
-                return var;
+                return variable;
             }
             else
             {
@@ -318,15 +316,15 @@ namespace Hmi_Bridge
         /// </summary>
         public static bool UpdateVariableValue(string name, string value)
         {
-            var var = Cache.GetVariableByName(name);
-            if (var == null)
+            var variable = Cache.GetVariableByName(name);
+            if (variable == null)
             {
                 return false;
             }
 
             // Returns true once the entry is found; any conversion or range result from
             // PreWriteValue is not reported back.
-            var.PreWriteValue(value, true);
+            variable.PreWriteValue(value, true);
             return true;
 
         }
@@ -526,27 +524,27 @@ namespace Hmi_Bridge
             var result = new List<Generic>();
             var processedArrays = new HashSet<string>();  // Traccia gli array già processati
 
-            foreach (var var in variables)
+            foreach (var variable in variables)
             {
                 // Arrays are grouped by the name before the last '['; scalars are never
                 // deduplicated, even when repeated.
-                if (var.IsArrayVariable())
+                if (variable.IsArrayVariable())
                 {
                     // Estrae il nome base dell'array (ExecState_Product)
-                    string arrayBaseName = GetArrayBaseName(var.Name);
+                    string arrayBaseName = GetArrayBaseName(variable.Name);
 
                     // Se questo array non è ancora stato processato, aggiungi solo la prima variabile
                     if (!processedArrays.Contains(arrayBaseName))
                     {
                         processedArrays.Add(arrayBaseName);
-                        result.Add(var);
+                        result.Add(variable);
                     }
                     // Altrimenti scarta le variabili successive dello stesso array
                 }
                 else
                 {
                     // Scalari: aggiungi sempre
-                    result.Add(var);
+                    result.Add(variable);
                 }
             }
 

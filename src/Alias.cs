@@ -99,7 +99,7 @@ namespace Hmi_Bridge
                 if (_mappingHistory.Count > 0)
                 {
                     // Ordina per alias per maggiore leggibilità
-                    foreach (var mapp in _mappingHistory.OrderBy(m => m.alias).ToList())
+                    foreach (var mapp in _mappingHistory.OrderBy(m => m.alias))
                     {
                         sb.AppendLine($"{mapp.alias}\t{mapp.originalName}\t{mapp.type}");
                     }

@@ -95,8 +95,8 @@ namespace Hmi_Bridge
         {
             // Lines beyond the end are filled with empty strings so InsertRange never goes out of
             // range.
-            List<string> SourceList = GetLinesFromText(Source).OfType<string>().ToList();
-            List<string> TextList = GetLinesFromText(TextToInsert).OfType<string>().ToList();
+            List<string> SourceList = GetLinesFromText(Source).ToList();
+            List<string> TextList = GetLinesFromText(TextToInsert).ToList();
 
             // Add empty lines if needed
             for (int i = SourceList.Count; i < Line; i++)
@@ -104,7 +104,7 @@ namespace Hmi_Bridge
 
             SourceList.InsertRange(Line, TextList);
 
-            return string.Join(Environment.NewLine, SourceList.ToArray());
+            return string.Join(Environment.NewLine, SourceList);
         }
 
         public static bool isNumeric(string value)

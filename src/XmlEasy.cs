@@ -12,7 +12,7 @@ namespace Hmi_Bridge
         /// Shared by read and write; set it before each call, as every caller uses this one static
         /// path.
         /// </summary>
-        public static string FileName = $"{""}";
+        public static string FileName = "";
         public static List<multiData> ListMultiData = new List<multiData>();
         public static List<singleData> ListSingleData = new List<singleData>();
 
@@ -99,7 +99,7 @@ namespace Hmi_Bridge
             ListSingleData.Clear();
             // Built in a temporary list first so the source list is not changed while it is
             // iterated.
-            ListSingleData.AddRange(OutputTemp.ToList());
+            ListSingleData.AddRange(OutputTemp);
         }
 
         public class multiData

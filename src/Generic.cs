@@ -173,7 +173,7 @@ namespace Hmi_Bridge
             switch (StorageMode)
             {
                 case "Changed":
-                    // Toggle immediatamente come richiesto
+                    // Salva immediatamente
                     shouldStore = true;
                     break;
 
@@ -192,7 +192,7 @@ namespace Hmi_Bridge
                     break;
 
                 case "Changed+MinThreshold":
-                    // Logica threshold come richiesto
+                    // Logica threshold
                     if (_lastStoredValue == null || ValueRaw == null)
                     {
                         shouldStore = true;

@@ -15,7 +15,6 @@ namespace Hmi_Bridge.Services
     public class VariablesJsonService
     {
         private VariablesJson _loadedData;
-        private readonly string _baseDirectory;
         public static event Action OnVariablesLoaded;
         private DateTime _lastLoadTime = DateTime.MinValue;
         private DateTime _lastProgressLog = DateTime.MinValue;

@@ -46,7 +46,7 @@ namespace Hmi_Bridge
         {
             if (value is Generic generic)
             {
-                // Estrae il valore effettivo dal Cache utilizzando ReadValue<T>
+                // Estrae il valore effettivo dalla variabile utilizzando ReadValue<T>
                 if (destinationType == typeof(string)) {
                     // A null string value is returned as "" so bindings never receive null.
                     return generic.ReadValue<string>(null) ?? "";
